@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.IO;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using GraphicsSwitcher;
 using Lenovo.PowerManager.PWMUICtl;
+using Microsoft.Win32;
 using Xunit;
 
 // Windows Forms and the adapter state that the stand-in shares don't allow tests side by side.
@@ -98,6 +100,61 @@ namespace Tests
          Assert.Equal("Exit", exit.Text);
          Application.OpenForms[0].BeginInvoke(new Action(exit.PerformClick));
          Assert.Same(main, await Task.WhenAny(main, Task.Delay(15000)));
+      }
+
+      [Fact]
+      public async Task SwitchErrorsAreLoggedAndRaiseNothing()
+      {
+         await OnUiThread(() =>
+         {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            string dll = Path.Combine(folder, "PWMUICtl.dll");
+            Directory.CreateDirectory(folder);
+            try
+            {
+               Registry.LocalMachine.DeleteSubKeyTree(PowerHost.Program.ServiceKeyName, false);
+               Assert.Equal("Could not get path of PWMUICtl.dll.", LoggedSwitchError());
+
+               using (RegistryKey service = Registry.LocalMachine.CreateSubKey(PowerHost.Program.ServiceKeyName))
+                  service.SetValue("ImagePath", "\"" + Path.Combine(folder, "svc.exe").Replace('/', '\\') + "\"");
+               Assert.Equal(string.Format("Could not load \"{0}\".", dll.Replace('/', '\\')), LoggedSwitchError());
+
+               File.Copy(typeof(Switcher).Assembly.Location, dll);
+               Assert.Equal("Could not find HybridGraphics type in PWMUICtl.dll.", LoggedSwitchError());
+            }
+            finally
+            {
+               PowerHost.Program.RegisterService();
+               Directory.Delete(folder, true);
+            }
+         });
+      }
+
+      /// <summary>
+      /// Starts a Switcher and returns the first entry it adds to the GraphicsSwitcher log,
+      /// after checking that it raised no switch.
+      /// </summary>
+      static string LoggedSwitchError()
+      {
+         using (EventLog log = new EventLog(Switcher.EventLogSourceName))
+         {
+            int before = EventLog.Exists(Switcher.EventLogSourceName) ? log.Entries.Count : 0;
+            bool switched = false;
+            string message = null;
+            using (Switcher switcher = new Switcher())
+            {
+               switcher.OnGraphicsSwitch += delegate { switched = true; };
+               // The local event log shows an entry's file before the entry can be read from it.
+               Assert.True(PumpUntil(() =>
+               {
+                  try { message = log.Entries[before].Message; }
+                  catch (Exception) { }
+                  return message != null;
+               }));
+            }
+            Assert.False(switched);
+            return message;
+         }
       }
 
       /// <summary>

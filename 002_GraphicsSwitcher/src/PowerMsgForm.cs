@@ -205,7 +205,7 @@ namespace GraphicsSwitcher
          }
          if (HybridGraphicsType == null) {
             WriteErrorToEventLog(
-               "Could find HybridGraphics type in PWMUICtl.dll."
+               "Could not find HybridGraphics type in PWMUICtl.dll."
             );
             return;
          }
@@ -307,8 +307,9 @@ namespace GraphicsSwitcher
          try
          {
             // The source name is also used as the log name, matching how the source is created in
-            // Switcher.
-            using (EventLog WriteErrorToEventLogObj = new EventLog(Switcher.EventLogSourceName))
+            // Switcher; WriteEntry needs the source set.
+            using (EventLog WriteErrorToEventLogObj = new EventLog(
+               Switcher.EventLogSourceName, ".", Switcher.EventLogSourceName))
             {
                WriteErrorToEventLogObj.EnableRaisingEvents = false;
                WriteErrorToEventLogObj.WriteEntry(message, EventLogEntryType.Error);
