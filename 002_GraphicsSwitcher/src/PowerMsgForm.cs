@@ -158,11 +158,12 @@ namespace GraphicsSwitcher
             // OpenSubKey returns null when the key is missing, so that case ends in the catch
             // below. The quotes are trimmed because ImagePath may be quoted when it contains
             // spaces.
-            PWMUICtlPath = (
-               (String)Registry.LocalMachine.OpenSubKey(
-                  @"SYSTEM\CurrentControlSet\services\Power Manager DBC Service"
-               ).GetValue("ImagePath")
-            ).Trim('\"');
+            using (RegistryKey ServiceKey = Registry.LocalMachine.OpenSubKey(
+               @"SYSTEM\CurrentControlSet\services\Power Manager DBC Service"))
+            {
+               PWMUICtlPath =
+                  ((String)ServiceKey.GetValue("ImagePath")).Trim('\"');
+            }
             // This keeps the directory with its trailing backslash. For example, "C:\Dir\svc.exe"
             // becomes "C:\Dir\PWMUICtl.dll".
             PWMUICtlPath =
